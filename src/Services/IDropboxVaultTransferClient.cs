@@ -1,0 +1,12 @@
+using System.Threading.Tasks;
+
+namespace AuthCodeDesk.Services;
+
+interface IDropboxVaultTransferClient
+{
+    Task<DropboxUploadResult> UploadNewAsync(string localPath, string remotePath);
+    /// <summary>
+    /// Omitting the last two arguments passes no expected revision and overwrite as true.
+    /// </summary>
+    Task<DropboxVaultInfo> DownloadAsync(string remotePath, string localPath, string? expectedRevision = null, bool overwrite = true);
+}
