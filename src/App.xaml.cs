@@ -263,7 +263,7 @@ public partial class App : Application
         }
     }
 
-    private static bool PathsEqual(string left, string right) =>
+    internal static bool PathsEqual(string left, string right) =>
         string.Equals(Path.GetFullPath(left), Path.GetFullPath(right), StringComparison.OrdinalIgnoreCase);
 
     protected override void OnExit(ExitEventArgs e)
