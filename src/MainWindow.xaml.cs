@@ -341,10 +341,25 @@ public partial class MainWindow : Window
                     OpenVault(App.UnlockExistingVault(descriptor.Path, this), descriptor);
                     break;
                 case DropboxVaultChoice.CreateNew:
+                    // An existing local copy may belong to a Dropbox vault of that name; it is not replaced.
+                    if (File.Exists(descriptor.Path))
+                    {
+                        throw new IOException("Ein Tresor mit diesem Namen ist bereits vorhanden:\n" + descriptor.Path);
+                    }
                     var created = App.CreateNewVault(descriptor.Path, this, allowWindowsHello: false);
                     if (created != null)
                     {
-                        descriptor.Revision = (await client.UploadNewAsync(descriptor.Path, remotePath)).Revision;
+                        try
+                        {
+                            descriptor.Revision = (await client.UploadNewAsync(descriptor.Path, remotePath)).Revision;
+                        }
+                        catch
+                        {
+                            // Without its Dropbox file the new vault is dropped, so that a retry may create it again.
+                            created.Value.Session.Dispose();
+                            File.Delete(descriptor.Path);
+                            throw;
+                        }
                         descriptor.LocalHash = DropboxCloudCoordinator.Hash(descriptor.Path);
                         OpenVault(created, descriptor);
                     }
