@@ -16,7 +16,7 @@ internal static class SelfTests
 
     public static bool Run()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "AuthCodeDesk-SelfTest-" + Guid.NewGuid().ToString("N"));
+        var folder = Directory.CreateTempSubdirectory("AuthCodeDesk-SelfTest-").FullName;
         var path = Path.Combine(folder, "selftest.vault");
         try
         {
@@ -57,10 +57,7 @@ internal static class SelfTests
         }
         finally
         {
-            if (Directory.Exists(folder))
-            {
-                Directory.Delete(folder, true);
-            }
+            Directory.Delete(folder, true);
         }
     }
 
@@ -69,7 +66,7 @@ internal static class SelfTests
     /// </summary>
     public static async Task<bool> RunUiAsync()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "AuthCodeDesk-UiSelfTest-" + Guid.NewGuid().ToString("N"));
+        var folder = Directory.CreateTempSubdirectory("AuthCodeDesk-UiSelfTest-").FullName;
         try
         {
             var catalogStore = new VaultCatalogStore(Path.Combine(folder, "vaults.json"));
@@ -109,10 +106,7 @@ internal static class SelfTests
         }
         finally
         {
-            if (Directory.Exists(folder))
-            {
-                Directory.Delete(folder, true);
-            }
+            Directory.Delete(folder, true);
         }
     }
 }
