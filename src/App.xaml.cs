@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Threading;
 using AuthCodeDesk.Models;
 using AuthCodeDesk.Services;
-using PasswordVaultData = AuthCodeDesk.Models.VaultData;
 
 namespace AuthCodeDesk;
 
@@ -125,7 +124,7 @@ public partial class App : Application
                 return;
             }
 
-            (PasswordVaultData vault, session) = opened.Value;
+            (VaultData vault, session) = opened.Value;
             catalog.LastVaultId = descriptor.Id;
             catalogStore.Save(catalog);
 
@@ -187,7 +186,7 @@ public partial class App : Application
     private static VaultDescriptor ResolveInitialVault(VaultCatalogData catalog) =>
         catalog.Vaults.FirstOrDefault(vault => vault.Id == catalog.LastVaultId) ?? catalog.Vaults[0];
 
-    internal static (PasswordVaultData Vault, PortableVaultSession Session)? UnlockExistingVault(string path, Window? owner = null)
+    internal static (VaultData Vault, PortableVaultSession Session)? UnlockExistingVault(string path, Window? owner = null)
     {
         VaultFileInfo info = PortableVaultSession.ReadFileInfo(path);
         string? error = null;
@@ -215,13 +214,13 @@ public partial class App : Application
         }
     }
 
-    internal static (PasswordVaultData Vault, PortableVaultSession Session)? CreateNewVault(string path, Window? owner = null, bool allowWindowsHello = true) =>
+    internal static (VaultData Vault, PortableVaultSession Session)? CreateNewVault(string path, Window? owner = null, bool allowWindowsHello = true) =>
         CreatePortableVault(path, owner, false, allowWindowsHello);
 
-    private static (PasswordVaultData Vault, PortableVaultSession Session)? CreatePortableVault(
+    private static (VaultData Vault, PortableVaultSession Session)? CreatePortableVault(
         string path, Window? owner = null, bool importsLegacyVault = false, bool allowWindowsHello = true)
     {
-        PasswordVaultData vault;
+        VaultData vault;
         bool firstLegacyImport = importsLegacyVault && DpapiVaultStore.DefaultVaultExists;
         if (firstLegacyImport)
         {
@@ -236,7 +235,7 @@ public partial class App : Application
         }
         else
         {
-            vault = new PasswordVaultData();
+            vault = new VaultData();
         }
         vault.Groups ??= [];
         vault.Entries ??= [];
