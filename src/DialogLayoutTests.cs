@@ -1,4 +1,3 @@
-using AuthCodeDesk;
 using AuthCodeDesk.Services;
 using System.Globalization;
 using System.IO;
