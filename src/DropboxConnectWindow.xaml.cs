@@ -86,13 +86,12 @@ public partial class DropboxConnectWindow
             // add a second one.
             if (!string.IsNullOrWhiteSpace(_connectionId))
             {
-                connection.Id = _connectionId!;
+                connection.Id = _connectionId;
             }
             // The one-time code is cleared on success, on failure and on cancel, so it never stays
             // in the box; a failed code cannot be used again, so a fresh one has to be pasted.
             AuthorizationCodeBox.Clear();
-            var store = new DropboxConnectionStore(null);
-            store.Upsert(connection);
+            new DropboxConnectionStore(null).Upsert(connection);
             Connection = connection;
             DialogResult = true;
         }
